@@ -1,0 +1,7 @@
+namespace RebexFtpComponent
+{
+    static class FtpCommands
+    {
+        public const string Chmod = "CHMOD";
+    }
+}
