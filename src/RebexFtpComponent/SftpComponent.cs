@@ -9,7 +9,7 @@ namespace RebexFtpComponent
     using System.Net;
     using System.Net.NetworkInformation;
     using System.Net.Sockets;
-    using DSUtilities.IO.FileSystemUtilities;
+    using ObraNor.IO.FileSystemUtilities;
     using FtpTransferCore;
     using FtpTransferCore.ClientSettings;
     using FtpTransferCore.FtpComponentContract;
@@ -18,6 +18,7 @@ namespace RebexFtpComponent
     using FtpTransferCore.FtpComponentContract.Exceptions;
     using Rebex.IO;
     using Rebex.Net;
+    using SftpException = Rebex.Net.SftpException;
 
     #endregion
 
@@ -911,7 +912,7 @@ namespace RebexFtpComponent
         {
             string path = Path.Combine(dirPath, item.Name).Replace(Constants.WindowsFileSystemPathSeparator,
                 Constants.UnixFileSystemPathSeparator);
-            var fileSystemItem = new DSUtilities.IO.FileSystemUtilities.FileSystemItem(item.Name,
+            var fileSystemItem = new ObraNor.IO.FileSystemUtilities.FileSystemItem(item.Name,
                 path,
                 item.IsDirectory,
                 item.Length,

@@ -1,0 +1,30 @@
+# Starts the ProFTPD test servers in the foreground: bash start-servers.sh STATE_DIR
+set -e
+[ -n "$1" ] || { echo "usage: $0 STATE_DIR" >&2; exit 2; }
+mkdir -p "$1"
+S=$(cd "$1" && pwd)
+CONF=$(cd "$(dirname "$0")" && pwd)/proftpd.conf
+export SERVERS_DIR="$S"
+cd "$S"
+chmod 755 .
+mkdir -p home/tester home/anonymous
+chown 1000:1000 home/tester
+chown 1001:1001 home/anonymous
+if [ ! -f passwd ]; then
+  echo "tester:$(openssl passwd -1 secret):1000:1000::$S/home/tester:/bin/false" > passwd
+  echo "anonymous:$(openssl passwd -1 anonymous):1001:1001::$S/home/anonymous:/bin/false" >> passwd
+  chmod 600 passwd
+fi
+[ -f group ] || printf 'tester:x:1000:\nanonymous:x:1001:\n' > group
+[ -f server.crt ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout server.key -out server.crt \
+  -subj "/C=US/O=RebexFtpComponent Tests/CN=localhost" -addext "subjectAltName=DNS:localhost" 2>/dev/null
+chmod 600 server.key
+[ -f ssh_host_rsa_key ] || ssh-keygen -q -m PEM -t rsa -b 2048 -N '' -f ssh_host_rsa_key
+[ -f client_rsa ] || ssh-keygen -q -m PEM -t rsa -b 2048 -N '' -f client_rsa
+[ -f client_rsa_enc ] || ssh-keygen -q -m PEM -t rsa -b 2048 -N keypass -f client_rsa_enc
+[ -f other_rsa ] || ssh-keygen -q -m PEM -t rsa -b 2048 -N '' -f other_rsa
+if [ ! -f authorized_keys ]; then
+  ssh-keygen -e -f client_rsa.pub > authorized_keys
+  ssh-keygen -e -f client_rsa_enc.pub >> authorized_keys
+fi
+exec proftpd -n -c "$CONF" >>proftpd.log 2>&1
