@@ -4,6 +4,7 @@ namespace RebexFtpComponent.Tests
     using System.Diagnostics;
     using System.IO;
     using System.Linq;
+    using System.Net;
     using System.Net.Sockets;
     using System.Threading;
     using FtpTransferCore.ClientSettings;
@@ -15,17 +16,24 @@ namespace RebexFtpComponent.Tests
     public sealed class ServersFixture : IDisposable
     {
         public const string Host = "127.0.0.1";
-        public const int FtpPort = 2121;
-        public const int ImplicitFtpsPort = 2990;
-        public const int SftpPort = 2222;
-        public const int SftpKeyAndPasswordPort = 2223;
+        public static readonly int PortBase = int.Parse(Environment.GetEnvironmentVariable("TEST_PORT_BASE") ?? "2100");
+        public static readonly int FtpPort = PortBase + 21;
+        public static readonly int ImplicitFtpsPort = PortBase + 90;
+        public static readonly int SftpPort = PortBase + 22;
+        public static readonly int SftpKeyAndPasswordPort = PortBase + 23;
         public const string UserName = "tester";
         public const string Password = "secret";
 
         private readonly Process _process;
+        private readonly HttpListener _internet = new HttpListener();
 
         public ServersFixture()
         {
+            // A local HTTP listener answers ExceptionConverter's internet check in the place of the internet.
+            ExceptionConverter.InternetCheckAddress = string.Format("http://{0}:{1}/", Host, PortBase + 80);
+            _internet.Prefixes.Add(ExceptionConverter.InternetCheckAddress);
+            _internet.Start();
+            _internet.BeginGetContext(AnswerInternetCheck, null);
             StateDirectory = Path.Combine(Path.GetTempPath(), "rebexftpcomponent-tests-" + Guid.NewGuid().ToString("N"));
             var script = Path.Combine(AppContext.BaseDirectory, "servers", "start-servers.sh");
             _process = Process.Start(new ProcessStartInfo("bash", new[] { script, StateDirectory }));
@@ -69,8 +77,21 @@ namespace RebexFtpComponent.Tests
             }
         }
 
+        private void AnswerInternetCheck(IAsyncResult result)
+        {
+            try
+            {
+                _internet.EndGetContext(result).Response.Close();
+                _internet.BeginGetContext(AnswerInternetCheck, null);
+            }
+            catch (Exception ex) when (ex is HttpListenerException || ex is ObjectDisposedException)
+            {
+            }
+        }
+
         public void Dispose()
         {
+            _internet.Close();
             _process.Kill(true);
             _process.WaitForExit();
         }

@@ -18,6 +18,9 @@ namespace RebexFtpComponent
     {
         private static readonly List<string> _maxNoOfConnectionlogMsgList = new List<string>();
 
+        public static string InternetCheckAddress { get; set; } =
+            Environment.GetEnvironmentVariable("REBEXFTPCOMPONENT_INTERNET_CHECK_ADDRESS") ?? "https://www.google.co.in/";
+
         public ExceptionConverter()
         {
             GenerateMaxNoOfConnectionlogMsgList();
@@ -212,7 +215,7 @@ namespace RebexFtpComponent
         {
             try
             {
-                var webRequest = WebRequest.Create("https://www.google.co.in/");
+                var webRequest = WebRequest.Create(InternetCheckAddress);
                 var response = webRequest.GetResponse();
                 response.Close();
                 return false;

@@ -1,10 +1,13 @@
 # Starts the ProFTPD test servers in the foreground: bash start-servers.sh STATE_DIR
+# Ports: TEST_PORT_BASE (2100) + 21 FTP and explicit FTPS, + 90 implicit FTPS, + 22 SFTP, + 23 SFTP key+password.
 set -e
 [ -n "$1" ] || { echo "usage: $0 STATE_DIR" >&2; exit 2; }
 mkdir -p "$1"
 S=$(cd "$1" && pwd)
 CONF=$(cd "$(dirname "$0")" && pwd)/proftpd.conf
 export SERVERS_DIR="$S"
+B=${TEST_PORT_BASE:-2100}
+export FTP_PORT=$((B + 21)) SFTP_PORT=$((B + 22)) SFTP_KEY_AND_PASSWORD_PORT=$((B + 23)) IMPLICIT_FTPS_PORT=$((B + 90))
 cd "$S"
 chmod 755 .
 mkdir -p home/tester home/anonymous
