@@ -8,10 +8,12 @@ namespace Rebex.Net
     using System.IO;
     using System.IO.Hashing;
     using System.Linq;
+    using System.Net;
     using System.Net.Sockets;
     using System.Security.Authentication;
     using System.Security.Cryptography.X509Certificates;
     using System.Text.RegularExpressions;
+    using System.Threading.Tasks;
     using FluentFTP;
     using FluentFTP.Exceptions;
     using FluentFTP.Proxy.SyncProxy;
@@ -226,6 +228,7 @@ namespace Rebex.Net
             _client.Config.LogUserName = true;
             _client.Config.LogPassword = true;
             _client.Config.TimeConversion = FtpDate.LocalTime;
+            _client.Config.SanitizeTraversal = false;
             _client.Config.EncryptionMode = encryptionMode;
             _client.ValidateCertificate += (control, e) => OnValidateCertificate(host, e);
             _client.LegacyLogger = OnLog;
@@ -235,6 +238,11 @@ namespace Rebex.Net
             {
                 try
                 {
+                    if (Proxy == null || Proxy.ProxyType == ProxyType.None)
+                    {
+                        Dns.GetHostAddresses(host);
+                    }
+
                     _client.Connect();
                 }
                 catch (FtpCommandException ex) when (ex.CompletionCode == "530" && _client.IsConnected)
@@ -425,21 +433,28 @@ namespace Rebex.Net
         {
             Run(() =>
             {
-                if (traversalMode == TraversalMode.Recursive)
-                {
-                    _client.DeleteDirectory(path);
-                }
-                else if (_client.FileExists(path))
-                {
-                    Check("DELE " + path);
-                }
-                else
-                {
-                    Check("RMD " + path);
-                }
-
+                Delete(path, _client.FileExists(path), traversalMode);
                 return 0;
             });
+        }
+
+        private void Delete(string path, bool isFile, TraversalMode traversalMode)
+        {
+            if (isFile)
+            {
+                Check("DELE " + path);
+                return;
+            }
+
+            if (traversalMode == TraversalMode.Recursive)
+            {
+                foreach (var item in _client.GetListing(path, FtpListOption.AllFiles).Where(item => item.Name != "." && item.Name != ".."))
+                {
+                    Delete(item.FullName, item.Type != FtpObjectType.Directory, traversalMode);
+                }
+            }
+
+            Check("RMD " + path);
         }
 
         public bool FileExists(string path)
@@ -498,13 +513,18 @@ namespace Rebex.Net
         {
             return Run(() =>
             {
-                var item = _client.GetObjectInfo(path);
-                if (item == null && failIfNotFound)
+                var isDirectory = _client.DirectoryExists(path);
+                if (!isDirectory && !_client.FileExists(path))
                 {
-                    throw new FtpException("File or directory not found.", NetworkSessionExceptionStatus.ProtocolError);
+                    if (failIfNotFound)
+                    {
+                        throw new FtpException("File or directory not found.", NetworkSessionExceptionStatus.ProtocolError);
+                    }
+
+                    return null;
                 }
 
-                return item == null ? null : ToFtpItem(item);
+                return new FtpItem { Name = path.Substring(path.LastIndexOf('/') + 1), IsDirectory = isDirectory };
             });
         }
 
@@ -515,7 +535,7 @@ namespace Rebex.Net
                 Name = item.Name,
                 IsDirectory = item.Type == FtpObjectType.Directory,
                 IsLink = item.Type == FtpObjectType.Link,
-                SymlinkPath = item.Type == FtpObjectType.Link ? item.LinkTarget : null,
+                SymlinkPath = item.Type == FtpObjectType.Link ? item.LinkTarget ?? item.FullName : null,
                 Length = item.Size < 0 ? 0 : item.Size,
                 Modified = item.Modified == DateTime.MinValue ? (DateTime?)null : item.Modified,
                 CreationTime = item.Created == DateTime.MinValue ? (DateTime?)null : item.Created,
@@ -597,11 +617,12 @@ namespace Rebex.Net
             });
         }
 
-        private static void CloseQuietly(Stream stream)
+        private void CloseQuietly(Stream stream)
         {
             try
             {
                 stream.Close();
+                _client.GetReply();
             }
             catch (Exception)
             {
@@ -634,8 +655,9 @@ namespace Rebex.Net
                 var pasv = destination.Check("PASV").Description;
                 var address = pasv.Substring(pasv.IndexOf('(') + 1).Split(')')[0];
                 Check("PORT " + address);
-                ThrowOnError(destination.Execute("STOR " + destinationPath));
+                var store = Task.Run(() => destination.Execute("STOR " + destinationPath));
                 ThrowOnError(Execute("RETR " + sourcePath));
+                ThrowOnError(store.Result);
                 ThrowOnError(ToResponse(_client.GetReply()));
                 ThrowOnError(ToResponse(destination._client.GetReply()));
                 return 0;

@@ -47,6 +47,11 @@ namespace RebexFtpComponent.Tests
 
         public string StateDirectory { get; private set; }
 
+        public string HomeDirectory
+        {
+            get { return Path.Combine(StateDirectory, "home", UserName); }
+        }
+
         public static FtpConnectionSettings Settings(int port)
         {
             return new FtpConnectionSettings { Host = Host, Port = port, UserName = UserName, Password = Password };
