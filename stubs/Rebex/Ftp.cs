@@ -270,11 +270,26 @@ namespace Rebex.Net
             switch (Proxy.ProxyType)
             {
                 case ProxyType.Socks4:
-                    return new FtpClientSocks4Proxy(profile);
+                    return new Socks4Client(profile);
                 case ProxyType.Socks5:
                     return new FtpClientSocks5Proxy(profile);
                 default:
                     return new FtpClientHttp11Proxy(profile);
+            }
+        }
+
+        private class Socks4Client : FtpClientSocks4Proxy
+        {
+            public Socks4Client(FtpProxyProfile profile)
+                : base(profile)
+            {
+            }
+
+            // FluentFTP reads 2 of the 8 bytes that a SOCKS4 server answers on a data connection: skip the rest.
+            protected override void Connect(FtpSocketStream stream, string host, int port, FtpIpVersion ipVersions)
+            {
+                base.Connect(stream, host, port, ipVersions);
+                stream.ReadExactly(new byte[6], 0, 6);
             }
         }
 

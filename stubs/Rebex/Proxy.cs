@@ -88,14 +88,20 @@ namespace Rebex.Net
                     throw new ProxySocketException("Timeout exceeded.", ProxySocketExceptionStatus.Timeout);
                 }
 
+                // A connect to the proxy's own address checks the proxy itself: SOCKS servers refuse to connect to themselves.
+                var isProxyItself = !direct && host == _proxy.Host && port == _proxy.Port;
                 var stream = _client.GetStream();
                 switch (direct ? ProxyType.None : _proxy.ProxyType)
                 {
                     case ProxyType.Socks4:
-                        Socks4(stream, host, port);
+                        if (!isProxyItself)
+                        {
+                            Socks4(stream, host, port);
+                        }
+
                         break;
                     case ProxyType.Socks5:
-                        Socks5(stream, host, port);
+                        Socks5(stream, host, port, isProxyItself);
                         break;
                     case ProxyType.HttpConnect:
                         HttpConnect(stream, host, port);
@@ -155,7 +161,7 @@ namespace Rebex.Net
             }
         }
 
-        private void Socks5(Stream stream, string host, int port)
+        private void Socks5(Stream stream, string host, int port, bool authenticateOnly)
         {
             var credentials = _proxy.Credentials;
             var greeting = credentials == null ? new byte[] { 5, 1, 0 } : new byte[] { 5, 2, 0, 2 };
@@ -173,6 +179,11 @@ namespace Rebex.Net
             if (method != 0)
             {
                 throw new ProxySocketException("SOCKS5 proxy: Authentication failed.", ProxySocketExceptionStatus.ProtocolError);
+            }
+
+            if (authenticateOnly)
+            {
+                return;
             }
 
             var name = Encoding.ASCII.GetBytes(host);

@@ -21,6 +21,9 @@ namespace RebexFtpComponent.Tests
         public static readonly int ImplicitFtpsPort = PortBase + 90;
         public static readonly int SftpPort = PortBase + 22;
         public static readonly int SftpKeyAndPasswordPort = PortBase + 23;
+        public static readonly int FtpProxyPort = PortBase + 25;
+        public static readonly int SocksProxyPort = PortBase + 81;
+        public static readonly int HttpProxyPort = PortBase + 82;
         public const string UserName = "tester";
         public const string Password = "secret";
 
@@ -38,7 +41,7 @@ namespace RebexFtpComponent.Tests
             var script = Path.Combine(AppContext.BaseDirectory, "servers", "start-servers.sh");
             _process = Process.Start(new ProcessStartInfo("bash", new[] { script, StateDirectory }));
             var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (!new[] { FtpPort, ImplicitFtpsPort, SftpPort, SftpKeyAndPasswordPort }.All(IsListening))
+            while (!new[] { FtpPort, ImplicitFtpsPort, SftpPort, SftpKeyAndPasswordPort, FtpProxyPort, SocksProxyPort, HttpProxyPort }.All(IsListening))
             {
                 Assert.True(DateTime.UtcNow < deadline && !_process.HasExited, "the test servers did not start");
                 Thread.Sleep(200);
