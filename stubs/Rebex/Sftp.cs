@@ -201,8 +201,13 @@ namespace Rebex.Net
             {
                 DisposeClient();
                 var socket = new ProxySocket(Proxy) { Timeout = Timeout };
-                socket.Connect(host, port);
+                var identification = new StreamReader(socket.Connect(host, port)).ReadLine();
                 socket.Close();
+                if (identification == null || !identification.StartsWith("SSH-", StringComparison.Ordinal))
+                {
+                    throw new SftpException("The server did not identify itself as an SSH server.", NetworkSessionExceptionStatus.ServerProtocolViolation);
+                }
+
                 _host = host;
                 _port = port;
                 _connected = true;
