@@ -38,7 +38,7 @@ namespace RebexFtpComponent.Tests
             var script = Path.Combine(AppContext.BaseDirectory, "servers", "start-servers.sh");
             _process = Process.Start(new ProcessStartInfo("bash", new[] { script, StateDirectory }));
             var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (!new[] { FtpPort, ImplicitFtpsPort, SftpPort, SftpKeyAndPasswordPort }.All(IsListening))
+            while (!new[] { FtpPort, ImplicitFtpsPort, SftpPort, SftpKeyAndPasswordPort, FtpTransferCore.Constants.RemotePcServerPorts.Last() }.All(IsListening))
             {
                 Assert.True(DateTime.UtcNow < deadline && !_process.HasExited, "the test servers did not start");
                 Thread.Sleep(200);
