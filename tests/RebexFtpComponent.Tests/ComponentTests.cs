@@ -44,7 +44,7 @@ namespace RebexFtpComponent.Tests
             }
         }
 
-        private static void RoundTrip(IFtpComponent component)
+        internal static void RoundTrip(IFtpComponent component)
         {
             var local = ServersFixture.NewLocalFile(100000);
             var name = Path.GetFileName(local);

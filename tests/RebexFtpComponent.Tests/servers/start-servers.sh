@@ -30,4 +30,9 @@ if [ ! -f authorized_keys ]; then
   ssh-keygen -e -f client_rsa.pub > authorized_keys
   ssh-keygen -e -f client_rsa_enc.pub >> authorized_keys
 fi
+# + 91 on 127.0.0.2: explicit FTPS with an expired certificate.
+export EXPIRED_FTPS_PORT=$((B + 91))
+[ -f expired.crt ] || { touch index.txt; openssl req -new -key server.key -subj /CN=localhost | openssl ca -batch -notext \
+  -config <(printf '[ca]\ndefault_ca=c\n[c]\ndatabase=index.txt\nnew_certs_dir=.\nrand_serial=1\ndefault_md=sha256\npolicy=p\n[p]\ncommonName=supplied\n') \
+  -selfsign -keyfile server.key -in /dev/stdin -out expired.crt -startdate 20200101000000Z -enddate 20210101000000Z 2>/dev/null; }
 exec proftpd -n -c "$CONF" >>proftpd.log 2>&1
