@@ -77,7 +77,7 @@ namespace Rebex.Net.Servers
             {
                 _socket.Dispose();
                 _socket = null;
-                throw new InvalidOperationException(ex.Message, new SocketException((int)ex.SocketErrorCode));
+                throw new InvalidOperationException(ex.Message, new WinsockException(ex.SocketErrorCode));
             }
 
             _port = port;
@@ -94,6 +94,21 @@ namespace Rebex.Net.Servers
             _socket.Dispose();
             IsRunning = false;
             Bind(_port, FileServerProtocol.Sftp);
+        }
+
+        // Carries the Winsock code as ErrorCode (10048 for a port in use), as RemotePcServer reads it; on
+        // Linux a SocketException's ErrorCode is the native errno.
+        private sealed class WinsockException : SocketException
+        {
+            public WinsockException(SocketError error)
+                : base((int)error)
+            {
+            }
+
+            public override int ErrorCode
+            {
+                get { return (int)SocketErrorCode; }
+            }
         }
     }
 }
