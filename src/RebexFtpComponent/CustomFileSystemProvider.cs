@@ -13,7 +13,7 @@ namespace RebexFtpComponent
 		public CustomFileSystemProvider(string path, FileSystemProviderSettings settings = null)
 			: base(settings)
 		{
-			_basePath = path.Trim(Path.DirectorySeparatorChar);
+			_basePath = path.TrimEnd(Path.DirectorySeparatorChar);
 		}
 
 		protected override NodeTimeInfo GetTimeInfo(NodeBase node)
