@@ -238,7 +238,7 @@ namespace Rebex.Net
             {
                 try
                 {
-                    if (Proxy == null || Proxy.ProxyType == ProxyType.None)
+                    if (IsDirect)
                     {
                         Dns.GetHostAddresses(host);
                     }
@@ -252,9 +252,14 @@ namespace Rebex.Net
             });
         }
 
+        private bool IsDirect
+        {
+            get { return Proxy == null || Proxy.ProxyType == ProxyType.None; }
+        }
+
         private FtpClient CreateClient(string host, int port)
         {
-            if (Proxy == null || Proxy.ProxyType == ProxyType.None)
+            if (IsDirect)
             {
                 return new FtpClient(host, port);
             }
@@ -355,8 +360,6 @@ namespace Rebex.Net
                     ThrowOnError(Execute("PBSZ 0"));
                     ThrowOnError(Execute("PROT P"));
                 }
-
-                return 0;
             });
         }
 
@@ -446,11 +449,7 @@ namespace Rebex.Net
 
         public void Delete(string path, TraversalMode traversalMode)
         {
-            Run(() =>
-            {
-                Delete(path, _client.FileExists(path), traversalMode);
-                return 0;
-            });
+            Run(() => Delete(path, _client.FileExists(path), traversalMode));
         }
 
         private void Delete(string path, bool isFile, TraversalMode traversalMode)
@@ -675,7 +674,6 @@ namespace Rebex.Net
                 ThrowOnError(store.Result);
                 ThrowOnError(ToResponse(_client.GetReply()));
                 ThrowOnError(ToResponse(destination._client.GetReply()));
-                return 0;
             });
         }
 
@@ -698,11 +696,7 @@ namespace Rebex.Net
 
         public void Disconnect()
         {
-            Run(() =>
-            {
-                _client.Disconnect();
-                return 0;
-            });
+            Run(() => _client.Disconnect());
         }
 
         public void Dispose()
@@ -733,11 +727,6 @@ namespace Rebex.Net
                 }
 
                 return action();
-            }
-            catch (FtpAuthenticationException ex)
-            {
-                throw new FtpException(ex.Message, NetworkSessionExceptionStatus.ProtocolError,
-                    new FtpResponse(int.Parse(ex.CompletionCode, CultureInfo.InvariantCulture), ex.Message), ex);
             }
             catch (FtpCommandException ex)
             {

@@ -1,7 +1,6 @@
 namespace RebexFtpComponent.Tests
 {
     using System.IO;
-    using System.Linq;
     using FtpTransferCore.ClientSettings;
     using FtpTransferCore.FtpComponentContract;
     using FtpTransferCore.FtpComponentContract.Enums;
@@ -53,23 +52,12 @@ namespace RebexFtpComponent.Tests
             return component;
         }
 
-        private static void RoundTrip(IFtpComponent component)
-        {
-            var local = ServersFixture.NewLocalFile(50000);
-            var remote = "/" + Path.GetFileName(local);
-            component.OpenConnection();
-            component.UploadFile(local, remote);
-            Assert.Contains(component.GetDirectoryListing("/"), item => item.Name == Path.GetFileName(local));
-            component.DownloadFile(remote, local + ".back");
-            Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(local + ".back"));
-        }
-
         [Fact]
         public void FtpComponentLogsInThroughAnFtpProxy()
         {
             using (var ftp = Create(false, Settings(ServersFixture.FtpPort, ProxyConnectionType.FtpProxy, ServersFixture.FtpProxyPort, ProxyPassword)))
             {
-                RoundTrip(ftp);
+                ComponentTests.RoundTrip(ftp);
             }
 
             Assert.Contains("banner from backend 127.0.0.1:" + ServersFixture.FtpPort, File.ReadAllText(Path.Combine(_servers.StateDirectory, "proxy.log")));
@@ -114,7 +102,7 @@ namespace RebexFtpComponent.Tests
             var port = sftp ? ServersFixture.SftpPort : ServersFixture.FtpPort;
             using (var component = Create(sftp, Settings(port, type, http ? ServersFixture.HttpProxyPort : ServersFixture.SocksProxyPort, proxyPassword)))
             {
-                RoundTrip(component);
+                ComponentTests.RoundTrip(component);
             }
 
             var logged = File.ReadAllText(log).Substring(logLength);
