@@ -203,6 +203,11 @@ namespace Rebex.Net
                 var socket = new ProxySocket(Proxy) { Timeout = Timeout };
                 var identification = new StreamReader(socket.Connect(host, port)).ReadLine();
                 socket.Close();
+                if (identification != null && identification.StartsWith("220", StringComparison.Ordinal))
+                {
+                    throw new SftpException("Rebex SFTP does not support FTP or FTP/SSL protocol. Use Rebex FTP or FTP/SSL component instead.", NetworkSessionExceptionStatus.ProtocolError);
+                }
+
                 if (identification == null || !identification.StartsWith("SSH-", StringComparison.Ordinal))
                 {
                     throw new SftpException("The server did not identify itself as an SSH server.", NetworkSessionExceptionStatus.ServerProtocolViolation);

@@ -51,6 +51,7 @@ namespace RebexFtpComponent.Tests
             Assert.Throws<WrongFtpCredentialsException>(() => Open(settings));
             Assert.Throws<PrivateKeyNotFoundException>(() => Open(KeySettings(SftpPort, "missing_rsa", null, false)));
             Assert.Throws<IncorrectPrivateKeyDetailsException>(() => Open(KeySettings(SftpPort, "other_rsa", null, false)));
+            Assert.Throws<SftpProtocolNotSupportedException>(() => Open(Settings(FtpPort)));
         }
 
         [Fact]
