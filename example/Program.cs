@@ -10,8 +10,8 @@ namespace Example
     using RebexFtpComponent;
 
     /// <summary>
-    ///   Does the host application's part: creates a component through ComponentFactory, answers its
-    ///   certificate and fingerprint checks and runs its calls; or starts the remote-PC server.
+    ///   Does the host application's part: creates a component through ComponentFactory, asks the user
+    ///   to answer its certificate and fingerprint checks and runs its calls; or starts the remote-PC server.
     /// </summary>
     internal static class Program
     {
@@ -84,8 +84,8 @@ namespace Example
                 var sftp = ComponentFactory.Instance.CreateSftpComponent(settings);
                 sftp.ValidateFingerprint += (sender, e) =>
                 {
-                    Console.WriteLine("Server fingerprint: {0} (accepted)", e.Fingerprint);
-                    e.Accept = true;
+                    Console.WriteLine("Server fingerprint: {0}", e.Fingerprint);
+                    e.Accept = Confirm("Accept this fingerprint?");
                 };
                 return sftp;
             }
@@ -98,9 +98,16 @@ namespace Example
             Console.WriteLine("Certificate owner:  {0}", Describe(e.Owner));
             Console.WriteLine("Certificate issuer: {0}", Describe(e.Issuer));
             Console.WriteLine("Valid from {0:u} to {1:u}", e.EffectiveDate, e.ExpirationDate);
-            Console.WriteLine("Certificate valid: {0}, owner valid: {1}, issuer valid: {2}, dates valid: {3} (accepted)",
+            Console.WriteLine("Certificate valid: {0}, owner valid: {1}, issuer valid: {2}, dates valid: {3}",
                 e.IsCertificateValid, e.IsOwnerValid, e.IsIssuerValid, e.IsDateTimeValid);
-            e.IsAccepted = true;
+            e.IsAccepted = e.IsCertificateValid || Confirm("Accept this certificate?");
+        }
+
+        private static bool Confirm(string question)
+        {
+            Console.Write("{0} [y/N] ", question);
+            var answer = Console.ReadLine();
+            return answer != null && answer.Trim().Equals("y", StringComparison.OrdinalIgnoreCase);
         }
 
         private static string Describe(IdentityInfo identity)

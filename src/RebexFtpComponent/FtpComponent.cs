@@ -103,7 +103,7 @@ namespace RebexFtpComponent
         {
             get
             {
-                return _ftp.Timeout;
+                return (int)TimeSpan.FromMilliseconds(_ftp.Timeout).TotalMinutes;
             }
             set
             {
@@ -651,8 +651,7 @@ namespace RebexFtpComponent
         {
             try
             {
-                string dirName = GetFileName(path);
-                DeleteDir(dirName, Rebex.IO.TraversalMode.Recursive);
+                DeleteDir(path, Rebex.IO.TraversalMode.Recursive);
             }
             catch (FtpComponentContract.Exceptions.MultiFileOperationsNotAllowedException)
             {
@@ -743,6 +742,10 @@ namespace RebexFtpComponent
                 if (GetDirectoryListing(path).Count == 0)
                 {
                     RemoveEmptyDirectory(path);
+                }
+                else
+                {
+                    throw;
                 }
             }
         }
@@ -1002,7 +1005,7 @@ namespace RebexFtpComponent
             var filesAndDirList = GetDirectoryListing(GetParentDirPath(fullPath));
 
             // ReSharper disable once LoopCanBeConvertedToQuery
-            foreach (var x in filesAndDirList.Where(item => fullPath.EndsWith(item.Name)))
+            foreach (var x in filesAndDirList.Where(item => fullPath.EndsWith("/" + item.Name)))
             {
                 return (long)x.Size;
             }
@@ -1040,7 +1043,7 @@ namespace RebexFtpComponent
             var filesAndDirList = GetDirectoryListing(GetParentDirPath(fullPath));
 
             // ReSharper disable once LoopCanBeConvertedToQuery
-            foreach (var x in filesAndDirList.Where(item => fullPath.EndsWith(item.Name)))
+            foreach (var x in filesAndDirList.Where(item => fullPath.EndsWith("/" + item.Name)))
             {
                 return x.ModifiedTime.Value;
             }
@@ -1285,6 +1288,7 @@ namespace RebexFtpComponent
 
                     if (response.Code == _notLoggedInErrorCode && IsProxyError(proxySetting.ProxyLoginSequenceTemplate[i]))
                     {
+                        CloseProxyTestConnection();
                         throw new FtpTransferCore.FtpComponentContract.Exceptions.WrongProxyCredentialsException();       
                     }
                 }

@@ -40,7 +40,7 @@ namespace RebexFtpComponent
                 {
                     SocketException socketException = ex.InnerException as SocketException;
 
-                    if (IsPortUnavailableError(socketException))
+                    if (IsPortUnavailableError(socketException) && port != Constants.RemotePcServerPorts.Last())
                     {
                         continue;
                     }
@@ -101,7 +101,7 @@ namespace RebexFtpComponent
 
         private void AddPrivateKey()
         {
-            var key = SshPrivateKey.Generate(SshHostKeyAlgorithm.RSA, 1024);
+            var key = SshPrivateKey.Generate(SshHostKeyAlgorithm.RSA, 2048);
 
             key.Save(GetPrivateKeyFullPath(), string.Empty, (SshPrivateKeyFormat)2);
 

@@ -78,7 +78,7 @@ namespace RebexFtpComponent
         {
             get
             {
-                return _sftp.Timeout;
+                return (int)TimeSpan.FromMilliseconds(_sftp.Timeout).TotalMinutes;
             }
 
             set

@@ -230,7 +230,7 @@ namespace RebexFtpComponent.Tests
                 Assert.Equal("600", moved.Permissions.GetPermissionsString());
                 ftp.DeleteFile("/manage/tree/c.bin");
                 ftp.DeleteDirectory("/manage/empty");
-                ftp.ChangeWorkingDirectory("/manage");
+                ftp.ChangeWorkingDirectory("/");
                 ftp.DeleteDirectoryRecursively("/manage/tree");
                 Assert.Empty(ftp.GetDirectoryListing("/manage"));
             }
@@ -272,6 +272,8 @@ namespace RebexFtpComponent.Tests
             using (var ftp = ComponentFactory.Instance.CreateFtpComponent(wrong))
             {
                 ftp.UpdateFtpConnectionSettings(ServersFixture.Settings(ServersFixture.FtpPort));
+                ftp.TimeOut = 2;
+                Assert.Equal(2, ftp.TimeOut);
                 ftp.OpenConnection();
                 ftp.KeepAlive();
                 Assert.True(ftp.IsConnectionOpen());

@@ -76,6 +76,7 @@ namespace RebexFtpComponent.Tests
             using (var ftp = Create(false, wrongProxyPassword))
             {
                 Assert.Throws<WrongProxyCredentialsException>(() => ftp.CheckProxySettings(wrongProxyPassword));
+                Assert.False(ftp.IsConnectionOpen());
                 Assert.Throws<WrongProxyCredentialsException>(() => ftp.OpenConnection());
             }
 
@@ -100,9 +101,16 @@ namespace RebexFtpComponent.Tests
             var log = Path.Combine(_servers.StateDirectory, http ? "tinyproxy.log" : "danted.log");
             var logLength = File.ReadAllText(log).Length;
             var port = sftp ? ServersFixture.SftpPort : ServersFixture.FtpPort;
-            using (var component = Create(sftp, Settings(port, type, http ? ServersFixture.HttpProxyPort : ServersFixture.SocksProxyPort, proxyPassword)))
+            var settings = Settings(port, type, http ? ServersFixture.HttpProxyPort : ServersFixture.SocksProxyPort, proxyPassword);
+            using (var component = Create(sftp, settings))
             {
                 ComponentTests.RoundTrip(component);
+            }
+
+            settings.Password = "wrong";
+            using (var component = Create(sftp, settings))
+            {
+                Assert.Throws<WrongFtpCredentialsException>(() => component.OpenConnection());
             }
 
             var logged = File.ReadAllText(log).Substring(logLength);

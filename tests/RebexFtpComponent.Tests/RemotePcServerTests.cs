@@ -37,7 +37,7 @@ namespace RebexFtpComponent.Tests
             using (var key = RSA.Create())
             {
                 key.ImportFromPem(File.ReadAllText(keyPath));
-                Assert.NotEmpty(key.ExportRSAPrivateKey());
+                Assert.True(key.KeySize >= 2048);
             }
         }
 

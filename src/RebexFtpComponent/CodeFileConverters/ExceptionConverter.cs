@@ -371,7 +371,7 @@ namespace RebexFtpComponent
 
         private static bool IsFileOrFolderNotAvailable(SftpException sftpException)
         {
-            return (sftpException.Code == SftpErrorCode.NoSuchFile || sftpException.Code == SftpErrorCode.PermissionDenied || sftpException.Message.Contains("exist"));
+            return (sftpException.Code == SftpErrorCode.NoSuchFile || sftpException.Code == SftpErrorCode.PermissionDenied || sftpException.Message.Contains("not exist"));
         }
 
         private static bool IsConnectionTimeOut(SftpExceptionStatus status)
@@ -463,7 +463,7 @@ namespace RebexFtpComponent
             if (IsConnectionClosedByServer(e.Message))
                 return new ConnectionClosedByProxyServerException(e.Message);
 
-            return new WrongProxySettingsException();
+            return null;
         }
 
         private static bool IsProxyIpIncorrect(Exception ex, IProxySettings proxySetting)
