@@ -434,6 +434,7 @@ namespace RebexFtpComponent
                 using (var upload = new FileStream(localPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     upload.Seek(resumeOffset, SeekOrigin.Begin);
+                    SetTransferType(localPath);
                     _ftp.PutFile(upload, remotePath, resumeOffset, -1);
                     upload.Close();
                 }
@@ -489,7 +490,7 @@ namespace RebexFtpComponent
                 }
 
                 long totalUploadFileSize = 0;
-                while (totalUploadFileSize != upload.Length)
+                while (totalUploadFileSize != upload.Length || firstPartOfFile)
                 {
                     if (_isStopRequest)
                     {
@@ -536,6 +537,7 @@ namespace RebexFtpComponent
                     102400 : 512000;
                 _isStopRequest = false;
                 _ftp.TransferProgressChanged -= Ftp_TransferProgressChanged;
+                SetTransferType(localPath);
 
                 using (FileStream upload = new FileStream(localPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
@@ -615,6 +617,7 @@ namespace RebexFtpComponent
         {
             try
             {
+                SetTransferType(localPath);
                 _ftp.GetFile(remotePath, localPath, resumeOffset, resumeOffset);
             }
             catch (Exception ex)
@@ -1178,7 +1181,7 @@ namespace RebexFtpComponent
         {
             try
             {
-                _ftp.Site(string.Format("{0} {1} {2}", "CHMOD", permissions.GetPermissionsString(), item.Name));
+                _ftp.Site(string.Format("{0} {1} {2}", "CHMOD", permissions.GetPermissionsString(), item.FullPath));
             }
             catch (Exception ex)
             {

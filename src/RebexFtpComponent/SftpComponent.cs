@@ -483,6 +483,7 @@ namespace RebexFtpComponent
             try
             {
                 IsBusy = true;
+                SetTransferType(localPath);
                 _sftp.PutFile(AdjustSlashes(localPath), AdjustSlashes(remotePath), resumeOffset, resumeOffset, -1);
             }
             catch (Exception exception)
@@ -665,6 +666,7 @@ namespace RebexFtpComponent
             try
             {
                 IsBusy = true;
+                SetTransferType(localPath);
                 _sftp.GetFile(AdjustSlashes(remotePath), AdjustSlashes(localPath), resumeOffset, resumeOffset, -1);
             }
             catch (Exception exception)

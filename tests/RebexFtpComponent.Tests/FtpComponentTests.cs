@@ -164,12 +164,14 @@ namespace RebexFtpComponent.Tests
             using (var ftp = Open())
             {
                 ftp.TransferModeSettings = new TextFilesAsAscii();
-                ftp.UploadFile(text, "/" + Path.GetFileName(text));
                 ftp.UploadFile(binary, "/" + Path.GetFileName(binary));
+                ftp.UploadFile(text, "/" + Path.GetFileName(text));
+                ftp.ResumeFileUpload(binary, "/resumed-" + Path.GetFileName(binary), 0);
             }
 
             Assert.Equal("a\nb\n", File.ReadAllText(Path.Combine(_servers.HomeDirectory, Path.GetFileName(text))));
             Assert.Equal("a\r\nb\r\n", File.ReadAllText(Path.Combine(_servers.HomeDirectory, Path.GetFileName(binary))));
+            Assert.Equal("a\r\nb\r\n", File.ReadAllText(Path.Combine(_servers.HomeDirectory, "resumed-" + Path.GetFileName(binary))));
         }
 
         [Fact]
@@ -202,9 +204,11 @@ namespace RebexFtpComponent.Tests
                 File.WriteAllBytes(half, File.ReadAllBytes(local).Take(600000).ToArray());
                 ftp.UploadFile(half, remote);
                 ftp.ResumeMobileFileUpload(local, remote, 600000);
+                Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(Path.Combine(_servers.HomeDirectory, remote.TrimStart('/'))));
+                ftp.UploadMobileFile(ServersFixture.NewLocalFile(0), remote);
             }
 
-            Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(Path.Combine(_servers.HomeDirectory, remote.TrimStart('/'))));
+            Assert.Empty(File.ReadAllBytes(Path.Combine(_servers.HomeDirectory, remote.TrimStart('/'))));
         }
 
         [Fact]
@@ -223,8 +227,8 @@ namespace RebexFtpComponent.Tests
                 ftp.Rename("/manage/b.bin", "/manage/c.bin");
                 ftp.Move("/manage/c.bin", "/manage/tree/c.bin");
                 ftp.SetFileLastModifiedDateTime("/manage/tree/c.bin", modified);
+                ftp.SetUnixFilePermissions(ftp.GetDirectoryListing("/manage/tree").Single(item => item.Name == "c.bin"), new UnixFilePermissions(Convert.ToInt32("600", 8)));
                 ftp.ChangeWorkingDirectory("/manage/tree");
-                ftp.SetUnixFilePermissions(Listed(ftp, "c.bin"), new UnixFilePermissions(Convert.ToInt32("600", 8)));
                 var moved = (FileSystemItem)Listed(ftp, "c.bin");
                 Assert.Equal(modified, moved.ModifiedTime.Value.ToUniversalTime());
                 Assert.Equal("600", moved.Permissions.GetPermissionsString());
