@@ -1181,7 +1181,7 @@ namespace RebexFtpComponent
         {
             try
             {
-                _ftp.Site(string.Format("{0} {1} {2}", "CHMOD", permissions.GetPermissionsString(), item.FullPath));
+                _ftp.Site(string.Format("{0} {1} {2}", FtpCommands.Chmod, permissions.GetPermissionsString(), item.FullPath));
             }
             catch (Exception ex)
             {

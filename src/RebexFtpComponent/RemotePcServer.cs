@@ -56,7 +56,7 @@ namespace RebexFtpComponent
 
         private static bool IsPortUnavailableError(ExternalException ex)
         {
-            return ex != null && ex.ErrorCode == 10048;
+            return ex != null && ex.ErrorCode == (int)SocketError.AddressAlreadyInUse;
         }
 
         public void StartServer()
