@@ -103,8 +103,8 @@ namespace RebexFtpComponent
 				return NodeContent.CreateReadOnlyContent(stream);
 			}
 
-			var fileAttributes = (contentRequest.AccessType == NodeContentAccess.Write) ? FileAccess.Write : FileAccess.ReadWrite;
-			stream = File.Open(localPath, FileMode.Open, fileAttributes);
+			var fileAccess = (contentRequest.AccessType == NodeContentAccess.Write) ? FileAccess.Write : FileAccess.ReadWrite;
+			stream = File.Open(localPath, FileMode.Open, fileAccess);
 			return NodeContent.CreateImmediateWriteContent(stream);
 		}
 

@@ -81,9 +81,9 @@ namespace RebexFtpComponent
             {
                 var existingUser = _server.Users.First();
                 var passwordsAreDifferent = existingUser.CheckPassword(password) == false;
-                var folderlistHasDeleted = _accessiblePaths.SequenceEqual(accessiblePaths) == false;
+                var accessiblePathsAreDifferent = _accessiblePaths.SequenceEqual(accessiblePaths) == false;
 
-                if (passwordsAreDifferent || folderlistHasDeleted)
+                if (passwordsAreDifferent || accessiblePathsAreDifferent)
                 {
                     _server.Users.Clear();
                 }

@@ -1328,7 +1328,7 @@ namespace RebexFtpComponent
             Rename(fromPath, toPath);
         }
 
-        public void CopyToAnotherServer(IFtpComponent destFtpConnSettings, string srcFileFullPath, string destFileFullPath)
+        public void CopyToAnotherServer(IFtpComponent destFtpComponent, string srcFileFullPath, string destFileFullPath)
         {
             throw new NotSupportedException("SFTP does not support FXP.");
         }
