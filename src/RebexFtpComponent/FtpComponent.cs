@@ -786,11 +786,9 @@ namespace RebexFtpComponent
             string currentDir = GetCurrentDirectory();
 
             var itemCollection = new Collection<IFileSystemItem>();
-            IFileSystemItem item;
             foreach (FtpItem ftpItem in ftpItems)
             {
-                item = ToFileSystemItem(ftpItem, currentDir);
-                itemCollection.Add(item);
+                itemCollection.Add(ToFileSystemItem(ftpItem, currentDir));
             }
 
             return itemCollection;
@@ -1010,7 +1008,7 @@ namespace RebexFtpComponent
             // ReSharper disable once LoopCanBeConvertedToQuery
             foreach (var x in filesAndDirList.Where(item => fullPath.EndsWith("/" + item.Name)))
             {
-                return (long)x.Size;
+                return x.Size;
             }
 
             throw new FileNotFoundException();

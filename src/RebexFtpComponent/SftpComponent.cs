@@ -900,11 +900,9 @@ namespace RebexFtpComponent
         private static Collection<IFileSystemItem> ToFileSystemItems(FileSystemItemCollection collection, string sftpDirPath)
         {
             var items = new Collection<IFileSystemItem>();
-            IFileSystemItem fileSystemItem;
             foreach (SftpItem item in collection)
             {
-                fileSystemItem = ToFileSystemItem(item, sftpDirPath);
-                items.Add(fileSystemItem);
+                items.Add(ToFileSystemItem(item, sftpDirPath));
             }
 
             return items;
@@ -1201,7 +1199,7 @@ namespace RebexFtpComponent
 
         private static long GetTotalSizeOfAllFiles(IEnumerable<IFileSystemItem> fileSystemItems)
         {
-            return fileSystemItems.Where(item => !item.IsDirectory).Sum(fileSystemItem => (long)fileSystemItem.Size);
+            return fileSystemItems.Where(item => !item.IsDirectory).Sum(fileSystemItem => fileSystemItem.Size);
         }
 
         /// <summary>
